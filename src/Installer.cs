@@ -45,7 +45,7 @@ internal sealed class ProgressInfo {
     internal ProgressInfo(string status, string detail, int percent) { Status = status; Detail = detail; Percent = percent; }
 }
 static class Installer{
- const string Version="1.0.3";
+ internal const string Version="1.0.3";
  [STAThread]
  internal static int Main(string[] args){
   InstallOptions o=new InstallOptions();

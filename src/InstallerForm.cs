@@ -76,7 +76,7 @@ sealed class InstallerForm:Form{
     // Cancellation can arrive after installed.json was written; then the install itself is
     // complete and only the launch that follows was cancelled.
     bool installed=File.Exists(Path.Combine(options.BaseDirectory,"versions",
-     "1.0.3","installed.json"));
+     Installer.Version,"installed.json"));
    status.Text=installed?"安装已完成，后续启动已取消":"已取消安装";
    detail.Text=installed
     ?"完整安装已保留。可以重新点击按钮继续启动。"
